@@ -184,7 +184,7 @@ namespace WelvoNex
             ClientSize = new Size(1193, 770);
             // 自适应屏幕分辨率：若工作区小于预设尺寸则缩小
             var wa = Screen.PrimaryScreen.WorkingArea;
-            float dpi = DeviceDpi / 96f;
+            float dpi = CreateGraphics().DpiX / 96f;
             int useW = Math.Min(1193, (int)(wa.Width / dpi));
             int useH = Math.Min(770, (int)(wa.Height / dpi));
             ClientSize = new Size(useW, useH);
