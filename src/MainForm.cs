@@ -1189,14 +1189,15 @@ namespace WelvoNex
 
             if (fmt == "FLOAT")
             {
-                // Each row takes the two registers' high and low bytes in that order and
-                // reinterprets them through BitConverter.ToSingle.
+                // Each row joins the two registers big-endian (first register high) into one
+                // IEEE754 float. BitConverter.ToSingle reads little-endian, so the bytes go in
+                // from the lowest.
                 for (int i = 0; i + 1 < currentValues.Count; i += 2)
                 {
                     int addr = currentStart + i;
                     float f = BitConverter.ToSingle(new byte[] {
-                        (byte)(currentValues[i] >> 8), (byte)currentValues[i],
-                        (byte)(currentValues[i + 1] >> 8), (byte)currentValues[i + 1] }, 0);
+                        (byte)currentValues[i + 1], (byte)(currentValues[i + 1] >> 8),
+                        (byte)currentValues[i], (byte)(currentValues[i] >> 8) }, 0);
                     grid.Rows.Add(addr + "~" + (addr + 1), ChanName(addr), f.ToString("G6"), currentValues[i].ToString("X4") + " " + currentValues[i + 1].ToString("X4"));
                 }
             }
@@ -1249,8 +1250,8 @@ namespace WelvoNex
                 for (int i = 0; i + 1 < auxValues.Count; i += 2)
                 {
                     float f = BitConverter.ToSingle(new byte[] {
-                        (byte)(auxValues[i] >> 8), (byte)auxValues[i],
-                        (byte)(auxValues[i + 1] >> 8), (byte)auxValues[i + 1] }, 0);
+                        (byte)auxValues[i + 1], (byte)(auxValues[i + 1] >> 8),
+                        (byte)auxValues[i], (byte)(auxValues[i] >> 8) }, 0);
                     gridAux.Rows.Add((auxStart + i) + "~" + (auxStart + i + 1), AuxName(auxStart + i), f.ToString("G6"));
                 }
             }
