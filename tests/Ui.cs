@@ -39,9 +39,12 @@ namespace WelvoNex.Tests
             return null;
         }
 
-        public T Get<T>(string field)
+        public T Get<T>(string field) => Field<T>(Form, field);
+
+        /// <summary>A private field of a form, such as a dialog's grid or status label.</summary>
+        public static T Field<T>(object form, string field)
         {
-            return (T)typeof(MainForm).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Form);
+            return (T)form.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
         }
 
         public string Log => Get<RichTextBox>("logBox").Text;
