@@ -29,6 +29,9 @@ namespace WelvoNex
             return (ushort)crc;
         }
 
+        /// <summary>整帧末尾两字节（低字节在前）是否等于其前面内容的 CRC。</summary>
+        internal static bool CrcOk(byte[] f) => Crc16(f, f.Length - 2) == (f[f.Length - 2] | f[f.Length - 1] << 8);
+
         /// <summary>给帧体追加 CRC（低字节在前），返回完整帧。</summary>
         internal static byte[] Frame(List<byte> body)
         {
@@ -96,8 +99,8 @@ namespace WelvoNex
             values = null;
             err = null;
             if (raw == null || raw.Length < 5) { err = "响应帧过短"; return false; }
+            if (!CrcOk(raw)) { err = "CRC 校验失败"; return false; }
             int n = raw.Length;
-            if (Crc16(raw, n - 2) != (raw[n - 2] | raw[n - 1] << 8)) { err = "CRC 校验失败"; return false; }
             if (raw[1] == (fc | 0x80))
             {
                 int code = raw[2];

@@ -28,7 +28,7 @@ namespace WelvoNex
         {
             int[] settings = { 0, 1, 9600, 0, 2, 9600, 0, 3, 9600, 0, 4, 9600, 0, 100, 10, 100, 101 };
             settings.CopyTo(holding, 0);
-            for (int i = 34; i < 66; i += 2) { holding[i] = 0; holding[i + 1] = 10000; }
+            for (int i = 35; i < 66; i += 2) holding[i] = 10000;
             holding[34] = 65000; holding[35] = 7539;
 
             SerialPort sp = new SerialPort(args[0], 9600, Parity.None, 8, StopBits.One) { ReadTimeout = 20 };
@@ -41,7 +41,7 @@ namespace WelvoNex
                 if (req.Count == 0) continue;
                 byte[] f = req.ToArray();
                 req.Clear();
-                if (f.Length < 4 || f[0] != 1 || ModbusCore.Crc16(f, f.Length - 2) != (f[f.Length - 2] | f[f.Length - 1] << 8)) continue;
+                if (f.Length < 4 || f[0] != 1 || !ModbusCore.CrcOk(f)) continue;
                 byte[] reply = Answer(f);
                 sp.Write(reply, 0, reply.Length);
             }
