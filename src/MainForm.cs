@@ -574,10 +574,11 @@ namespace WelvoNex
 
         /// <summary>
         /// Draws the four relay buttons from relayOn. Both DoReadBits and ToggleRelay call it after
-        /// changing the cache.
+        /// changing the cache; a call from the comm thread is posted to the UI thread.
         /// </summary>
         void RefreshRelayButtons()
         {
+            if (InvokeRequired) { BeginInvoke((MethodInvoker)RefreshRelayButtons); return; }
             ApplyRelayButton(btnRelay1, "继电器1", relayOn[0]);
             ApplyRelayButton(btnRelay2, "继电器2", relayOn[1]);
             ApplyRelayButton(btnRelay3, "继电器3", relayOn[2]);

@@ -15,6 +15,7 @@ namespace WelvoNex.Tests
 
         public Ui()
         {
+            Control.CheckForIllegalCrossThreadCalls = true;
             Form.Show();
             Pump();
         }
