@@ -1231,7 +1231,7 @@ namespace WelvoNex
             // 照度组合显示
             if (currentStart == 0 && currentValues.Count >= 12)
             {
-                long lux = (long)((long)currentValues[10] * 65535L + currentValues[11]);
+                long lux = (long)((long)currentValues[10] * 65536L + currentValues[11]);
                 int row = grid.Rows.Add("10+11", "照度(LUX)", lux.ToString(), "");
                 grid.Rows[row].DefaultCellStyle.BackColor = Color.FromArgb(234, 242, 232);
                 grid.Rows[row].DefaultCellStyle.SelectionBackColor = Color.FromArgb(222, 238, 216);
