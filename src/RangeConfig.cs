@@ -223,8 +223,8 @@ namespace WelvoNex
             // below.
             if (idx < 0 || idx >= COUNT) return raw;
             // The cast reads the low 16 bits as signed: raw 65535 becomes −1 and raw 40000 becomes
-            // −25536.
-            int s = (short)raw;
+            // −25536. The illuminance low word (channel 11) is unsigned and is kept as it is.
+            int s = idx == 11 ? raw : (short)raw;
             // On the non-AI path, factor 0.1 and s = 253 give 25.3.
             if (IsAI(idx))
             {

@@ -41,7 +41,8 @@ namespace WelvoNex.Tests
                 Assert.Equal("25.3", ui.Cell("grid", "8", "value"));
                 Assert.Equal("-15.3", ui.Cell("grid", "6", "value"));
                 Assert.Equal("65383", ui.Cell("grid", "6", "raw"));
-                Assert.Equal("67536", ui.Cell("grid", "10+11", "value"));
+                Assert.Equal("40000", ui.Cell("grid", "11", "value"));
+                Assert.Equal("105536", ui.Cell("grid", "10+11", "value"));
                 Assert.Equal(17, ui.Grid("gridAux").Rows.Count);
                 Assert.Equal("9600", ui.Cell("gridAux", "2", "value"));
                 Assert.Equal(new[] { "1", "0", "1", "0" },

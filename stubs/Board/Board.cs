@@ -19,7 +19,7 @@ namespace WelvoNex
 
         static readonly int[] input = {
             4000, 8000, 12000, 16000, 20000, 0, 65383, 1210, 253, 456,
-            1, 2000, 10132, 4150, 12, 35, 32, 30, 248, 241, 0, 0, 0, 0, 0 };
+            1, 40000, 10132, 4150, 12, 35, 32, 30, 248, 241, 0, 0, 0, 0, 0 };
         static readonly int[] holding = new int[66];
         static readonly int[] coils = { 1, 0, 0, 0 };
         static readonly int[] discrete = { 1, 0, 1, 0 };
