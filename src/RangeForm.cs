@@ -103,8 +103,9 @@ namespace WelvoNex
             save.Click += delegate { SaveAndApply(); };
             Button rst = MakeBtn("恢复默认", 604, 9, 100, Color.FromArgb(230, 230, 230), C_BRAND);
             // FillRows clears dirty, so dirty has to be set again after it. Defaults are only
-            // written to the file by a later save.
-            rst.Click += delegate { RangeConfig.Reset(); FillRows(); dirty = true; statusLbl.ForeColor = C_BRAND; statusLbl.Text = "已恢复默认，点「保存并应用」生效"; };
+            // written to the file by a later save; until then Load puts the saved values back
+            // into RangeConfig, so the main window keeps using them.
+            rst.Click += delegate { RangeConfig.Reset(); FillRows(); RangeConfig.Load(); dirty = true; statusLbl.ForeColor = C_BRAND; statusLbl.Text = "已恢复默认，点「保存并应用」生效"; };
             Button cls = MakeBtn("关闭", 712, 9, 90, Color.FromArgb(230, 230, 230), C_BRAND);
             cls.Click += delegate { Close(); };
             bot.Controls.Add(statusLbl); bot.Controls.Add(save); bot.Controls.Add(rst); bot.Controls.Add(cls);

@@ -53,6 +53,7 @@ namespace WelvoNex.Tests
                     Click(dlg, "恢复默认");
                     Assert.Equal("0", ai.Rows[2].Cells["rz"].Value);
                     Assert.Equal("已恢复默认，点「保存并应用」生效", Status(dlg));
+                    Assert.Equal(4000, RangeConfig.RawZero[2]);
                 }
                 finally
                 {
