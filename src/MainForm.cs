@@ -952,7 +952,9 @@ namespace WelvoNex
 
                 target.Clear();
                 target.AddRange(values);
-                if (g != null) UpdateBitGrid(g, target);
+                // The grid is drawn later on the UI thread, so it gets this read's own list, not
+                // target, which the next read clears.
+                if (g != null) UpdateBitGrid(g, values);
                 AppendLog("读取成功(" + tag + ")：" + values.Count + " 项", C_TEAL);
             }
         }
