@@ -126,12 +126,14 @@ namespace WelvoNex
             FormClosing += delegate(object s, FormClosingEventArgs e)
             {
                 // Answering No cancels the close. Answering Yes closes without writing anything to
-                // the file.
+                // the file, and puts the saved values back in place of any rows that a failed
+                // save had already copied into RangeConfig.
                 if (dirty)
                 {
                     DialogResult ans = MessageBox.Show("量程设定有改动尚未保存，关闭后改动不生效。\r\n仍要关闭吗？",
                         "未保存", MessageBoxButtons.YesNo, MessageBoxIcon.Warning);
                     if (ans != DialogResult.Yes) e.Cancel = true;
+                    else { RangeConfig.Reset(); RangeConfig.Load(); }
                 }
             };
         }
@@ -251,7 +253,7 @@ namespace WelvoNex
             applying = false;
             string err;
             // If saving fails, dirty stays true, so closing still warns. The in-memory RangeConfig
-            // already holds the new values, though.
+            // already holds the new values, though, until the dialog is closed unsaved.
             if (!RangeConfig.Save(out err))
             {
                 statusLbl.ForeColor = Color.FromArgb(198, 40, 40);

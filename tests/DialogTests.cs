@@ -54,6 +54,19 @@ namespace WelvoNex.Tests
                     Assert.Equal("0", ai.Rows[2].Cells["rz"].Value);
                     Assert.Equal("已恢复默认，点「保存并应用」生效", Status(dlg));
                     Assert.Equal(4000, RangeConfig.RawZero[2]);
+
+                    ad.Rows[2].Cells["fac"].Value = "0";
+                    Click(dlg, "保存并应用");
+                    Timer t = new Timer { Interval = 100 };
+                    t.Tick += delegate
+                    {
+                        foreach (Form f in Application.OpenForms)
+                            if (f.Text == "未保存") { t.Stop(); f.DialogResult = DialogResult.Yes; return; }
+                    };
+                    t.Start();
+                    dlg.Close();
+                    Assert.False(dlg.Visible);
+                    Assert.Equal(4000, RangeConfig.RawZero[2]);
                 }
                 finally
                 {
