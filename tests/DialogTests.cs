@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Windows.Forms;
 using Xunit;
@@ -10,6 +11,18 @@ namespace WelvoNex.Tests
         static void Click(Form dlg, string text) => ((Button)Ui.Find(dlg, text)).PerformClick();
 
         static string Status(Form dlg) => Ui.Field<Label>(dlg, "statusLbl").Text;
+
+        /// <summary>Once a window titled title is open, runs act on it; for a modal box shown next.</summary>
+        static void WhenOpen(string title, Action<Form> act)
+        {
+            Timer t = new Timer { Interval = 100 };
+            t.Tick += delegate
+            {
+                foreach (Form f in Application.OpenForms)
+                    if (f.Text == title) { t.Stop(); act(f); return; }
+            };
+            t.Start();
+        }
 
         [Fact]
         public void RangeForm_ChecksSavesAppliesAndRestores()
@@ -57,13 +70,7 @@ namespace WelvoNex.Tests
 
                     ad.Rows[2].Cells["fac"].Value = "0";
                     Click(dlg, "保存并应用");
-                    Timer t = new Timer { Interval = 100 };
-                    t.Tick += delegate
-                    {
-                        foreach (Form f in Application.OpenForms)
-                            if (f.Text == "未保存") { t.Stop(); f.DialogResult = DialogResult.Yes; return; }
-                    };
-                    t.Start();
+                    WhenOpen("未保存", f => f.DialogResult = DialogResult.Yes);
                     dlg.Close();
                     Assert.False(dlg.Visible);
                     Assert.Equal(4000, RangeConfig.RawZero[2]);
@@ -158,13 +165,7 @@ namespace WelvoNex.Tests
                     Assert.False(help.Visible);
                 }
                 bool shown = false;
-                Timer t = new Timer { Interval = 200 };
-                t.Tick += delegate
-                {
-                    foreach (Form f in Application.OpenForms)
-                        if (f.Text == "关于本软件") { shown = true; t.Stop(); f.Close(); return; }
-                };
-                t.Start();
+                WhenOpen("关于本软件", f => { shown = true; f.Close(); });
                 ((Button)Ui.Find(ui.Form, "关于本软件")).PerformClick();
                 Assert.True(shown);
             }
