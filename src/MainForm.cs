@@ -38,10 +38,10 @@ namespace WelvoNex
         const int FC_WRITE_MULTI_REGS = 16;
 
         /// <summary>
-        /// AppendLog uses this palette by role: C_BLUE for TX lines, C_GREEN for RX lines, C_RED
+        /// AppendLog uses this palette by role: C_BRAND for TX lines, C_GREEN for RX lines, C_RED
         /// for errors and C_TEAL for successes. The same colours style the header and buttons.
         /// </summary>
-        static readonly Color C_BLUE = Color.FromArgb(16, 102, 58);
+        static readonly Color C_BRAND = Color.FromArgb(16, 102, 58);
         static readonly Color C_GREEN = Color.FromArgb(62, 132, 66);
         static readonly Color C_RED = Color.FromArgb(198, 40, 40);
         static readonly Color C_TEAL = Color.FromArgb(0, 110, 60);
@@ -196,12 +196,12 @@ namespace WelvoNex
             Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
 
             // ---------- 顶部标题栏（绿底白字）----------
-            var header = new Panel { Dock = DockStyle.Top, Height = 48, BackColor = C_BLUE };
-            var lbBrand = new Label { Text = BRAND, ForeColor = Color.White, BackColor = C_BLUE,
+            var header = new Panel { Dock = DockStyle.Top, Height = 48, BackColor = C_BRAND };
+            var lbBrand = new Label { Text = BRAND, ForeColor = Color.White, BackColor = C_BRAND,
                 Font = new Font("Microsoft YaHei", 13, FontStyle.Bold), AutoSize = true, Location = new Point(16, 10) };
-            var lbSub = new Label { Text = APP_TITLE + "  " + VERSION, ForeColor = Color.FromArgb(200, 228, 192), BackColor = C_BLUE,
+            var lbSub = new Label { Text = APP_TITLE + "  " + VERSION, ForeColor = Color.FromArgb(200, 228, 192), BackColor = C_BRAND,
                 Font = new Font("Microsoft YaHei", 10), AutoSize = true, Location = new Point(16 + lbBrand.PreferredWidth + 8, 13) };
-            statusLbl = new Label { Text = "● 未连接", ForeColor = Color.FromArgb(255, 179, 179), BackColor = C_BLUE,
+            statusLbl = new Label { Text = "● 未连接", ForeColor = Color.FromArgb(255, 179, 179), BackColor = C_BRAND,
                 Font = new Font("Microsoft YaHei", 10, FontStyle.Bold),
                 AutoSize = true, Anchor = AnchorStyles.Top | AnchorStyles.Right };
             header.Controls.Add(lbBrand); header.Controls.Add(lbSub); header.Controls.Add(statusLbl);
@@ -272,7 +272,7 @@ namespace WelvoNex
             cmbStop.SelectedItem = "1";
 
             btnConnect = new Button { Text = "连接设备", Left = 12, Top = 164, Width = 260, Height = 26,
-                BackColor = C_BLUE, ForeColor = Color.White, FlatStyle = FlatStyle.Flat,
+                BackColor = C_BRAND, ForeColor = Color.White, FlatStyle = FlatStyle.Flat,
                 Font = new Font("Microsoft YaHei", 9, FontStyle.Bold) };
             btnConnect.FlatAppearance.BorderSize = 0;
             btnConnect.Click += (s, e) => ToggleConnect();
@@ -369,7 +369,7 @@ namespace WelvoNex
             var toolbar = new Panel { Dock = DockStyle.Top, Height = 36,
                 BackColor = Color.FromArgb(234, 242, 232) };
 
-            var lbFmt = new Label { Text = "数据显示", ForeColor = C_BLUE, BackColor = toolbar.BackColor,
+            var lbFmt = new Label { Text = "数据显示", ForeColor = C_BRAND, BackColor = toolbar.BackColor,
                 Font = new Font("Microsoft YaHei", 9, FontStyle.Bold), AutoSize = true, Location = new Point(10, 8) };
             var lbFmtLabel = new Label { Text = "格式：", BackColor = toolbar.BackColor, AutoSize = true, Location = new Point(140, 8) };
             cmbFmt = new ComboBox { Left = 188, Top = 5, Width = 90, DropDownStyle = ComboBoxStyle.DropDownList };
@@ -379,7 +379,7 @@ namespace WelvoNex
             cmbFmt.SelectedIndexChanged += (s, e) => { UpdateGrid(); UpdateGridAux(); };
 
             var chkRead3 = new CheckBox { Text = "同时读03保持寄存器", Left = 300, Top = 8, AutoSize = true,
-                BackColor = toolbar.BackColor, ForeColor = C_BLUE, Font = new Font("Microsoft YaHei", 9) };
+                BackColor = toolbar.BackColor, ForeColor = C_BRAND, Font = new Font("Microsoft YaHei", 9) };
             // Unchecking clears the 03 grid at once. The comm thread picks up the new auxOn value
             // on its next read.
             chkRead3.CheckedChanged += (s, e) =>
@@ -388,7 +388,7 @@ namespace WelvoNex
                 if (!auxOn && gridAux != null) gridAux.Rows.Clear();
             };
             var chkBits = new CheckBox { Text = "同时读01/02状态", Left = 436, Top = 8, AutoSize = true,
-                BackColor = toolbar.BackColor, ForeColor = C_BLUE, Font = new Font("Microsoft YaHei", 9),
+                BackColor = toolbar.BackColor, ForeColor = C_BRAND, Font = new Font("Microsoft YaHei", 9),
                 Checked = true };
             // Unchecking clears the 02 grid. The relay buttons keep their last read-back state.
             chkBits.CheckedChanged += (s, e) =>
@@ -403,19 +403,19 @@ namespace WelvoNex
             // 工具栏按钮：量程设定 / 配置字
             var btnRange = AddButton(toolbar, "量程设定", 580, 5, 88, 26);
             btnRange.Font = new Font("Microsoft YaHei", 9, FontStyle.Bold);
-            btnRange.ForeColor = C_BLUE;
+            btnRange.ForeColor = C_BRAND;
             // UpdateGrid runs after the range dialog closes, so the engineering column reflects
             // any change through RangeConfig.Format.
             btnRange.Click += (s, e) => { new RangeForm(Icon).ShowDialog(this); UpdateGrid(); };
 
             var btnConfig = AddButton(toolbar, "配置字", 672, 5, 88, 26);
             btnConfig.Font = new Font("Microsoft YaHei", 9, FontStyle.Bold);
-            btnConfig.ForeColor = C_BLUE;
+            btnConfig.ForeColor = C_BRAND;
             btnConfig.Click += (s, e) => new ConfigForm(this).ShowDialog(this);
 
             var btnAbout = AddButton(toolbar, "使用说明", 764, 5, 88, 26);
             btnAbout.Font = new Font("Microsoft YaHei", 9, FontStyle.Bold);
-            btnAbout.ForeColor = C_BLUE;
+            btnAbout.ForeColor = C_BRAND;
             btnAbout.Click += (s, e) => new HelpForm(Icon).ShowDialog(this);
 
             right.Controls.Add(toolbar);
@@ -466,7 +466,7 @@ namespace WelvoNex
             var left01 = new Panel { Dock = DockStyle.Left, Width = 118, BackColor = Color.White };
             var lbRelay = new Label { Text = "01 继电器输出(4路)", Dock = DockStyle.Top, Height = 22,
                 TextAlign = ContentAlignment.MiddleLeft, Font = new Font("Microsoft YaHei", 9, FontStyle.Bold),
-                ForeColor = C_BLUE, BackColor = Color.White };
+                ForeColor = C_BRAND, BackColor = Color.White };
             // The tops go up in 34 px steps below the 22 px heading. The text is replaced by
             // RefreshRelayButtons once the state is known.
             btnRelay1 = MakeRelayButton("继电器1：关", 26);
@@ -489,7 +489,7 @@ namespace WelvoNex
             var right02 = new Panel { Dock = DockStyle.Left, Width = 100, BackColor = Color.White };
             var lbG2 = new Label { Text = "02 状态", Dock = DockStyle.Top, Height = 22,
                 TextAlign = ContentAlignment.MiddleLeft, Font = new Font("Microsoft YaHei", 9, FontStyle.Bold),
-                ForeColor = C_BLUE, BackColor = Color.White };
+                ForeColor = C_BRAND, BackColor = Color.White };
             grid02 = MakeBitGrid();
             right02.Controls.Add(grid02);
             right02.Controls.Add(lbG2);
@@ -590,7 +590,7 @@ namespace WelvoNex
             // Returns early if called before the buttons exist.
             if (b == null) return;
             b.Text = name + (on ? "：开 ON" : "：关 OFF");
-            b.BackColor = on ? C_BLUE : Color.FromArgb(190, 190, 190);
+            b.BackColor = on ? C_BRAND : Color.FromArgb(190, 190, 190);
             b.ForeColor = Color.White;
         }
 
@@ -738,7 +738,7 @@ namespace WelvoNex
             // matches the poll state, which is dropped along with the thread.
             if (InvokeRequired) { BeginInvoke((MethodInvoker)(() => SetConnectedUi(on))); return; }
             btnConnect.Text = on ? "断开连接" : "连接设备";
-            btnConnect.BackColor = on ? C_RED : C_BLUE;
+            btnConnect.BackColor = on ? C_RED : C_BRAND;
             statusLbl.Text = on ? "● 已连接" : "● 未连接";
             statusLbl.ForeColor = on ? Color.FromArgb(172, 232, 164) : Color.FromArgb(255, 179, 179);
             btnPoll.Text = "开始轮询";
@@ -853,7 +853,7 @@ namespace WelvoNex
                 sp.DiscardInBuffer();
                 byte[] tx = ModbusCore.BuildRead(cmd.Slave, cmd.Fc, cmd.Start, cmd.Qty);
                 sp.Write(tx, 0, tx.Length);
-                AppendLog("TX " + ModbusCore.Hex(tx), C_BLUE);
+                AppendLog("TX " + ModbusCore.Hex(tx), C_BRAND);
 
                 byte[] raw; string err;
                 if (!ReceiveFrame(cmd.Slave, out raw, out err))
@@ -889,7 +889,7 @@ namespace WelvoNex
                 // command's code and start. Only the slave is taken from cmd.
                 byte[] tx = ModbusCore.BuildRead(cmd.Slave, FC_READ_HOLDING, AUX_START, AUX_QTY);
                 sp.Write(tx, 0, tx.Length);
-                AppendLog("TX " + ModbusCore.Hex(tx), C_BLUE);
+                AppendLog("TX " + ModbusCore.Hex(tx), C_BRAND);
 
                 byte[] raw; string err;
                 if (!ReceiveFrame(cmd.Slave, out raw, out err))
@@ -933,7 +933,7 @@ namespace WelvoNex
                 sp.DiscardInBuffer();
                 byte[] tx = ModbusCore.BuildRead(slave, fc, 0, BIT_QTY);
                 sp.Write(tx, 0, tx.Length);
-                AppendLog("TX " + ModbusCore.Hex(tx), C_BLUE);
+                AppendLog("TX " + ModbusCore.Hex(tx), C_BRAND);
 
                 byte[] raw; string err;
                 if (!ReceiveFrame(slave, out raw, out err))
@@ -1000,7 +1000,7 @@ namespace WelvoNex
                         return;
                 }
                 sp.Write(tx, 0, tx.Length);
-                AppendLog("TX " + ModbusCore.Hex(tx), C_BLUE);
+                AppendLog("TX " + ModbusCore.Hex(tx), C_BRAND);
 
                 byte[] raw; string err;
                 if (!ReceiveFrame(cmd.Slave, out raw, out err))
@@ -1038,7 +1038,7 @@ namespace WelvoNex
                     sp.DiscardInBuffer();
                     byte[] tx = ModbusCore.BuildRead(slave, FC_READ_HOLDING, start, qty);
                     sp.Write(tx, 0, tx.Length);
-                    AppendLog("TX " + ModbusCore.Hex(tx), C_BLUE);
+                    AppendLog("TX " + ModbusCore.Hex(tx), C_BRAND);
                     byte[] raw; string e2;
                     if (!ReceiveFrame(slave, out raw, out e2)) { err = e2; return null; }
                     AppendLog("RX " + ModbusCore.Hex(raw), C_GREEN);
@@ -1064,7 +1064,7 @@ namespace WelvoNex
                     sp.DiscardInBuffer();
                     byte[] tx = ModbusCore.BuildWriteReg(slave, addr, value);
                     sp.Write(tx, 0, tx.Length);
-                    AppendLog("TX " + ModbusCore.Hex(tx), C_BLUE);
+                    AppendLog("TX " + ModbusCore.Hex(tx), C_BRAND);
                     byte[] raw; string e2;
                     if (!ReceiveFrame(slave, out raw, out e2)) { err = e2; return false; }
                     AppendLog("RX " + ModbusCore.Hex(raw), C_GREEN);
@@ -1090,7 +1090,7 @@ namespace WelvoNex
                     sp.DiscardInBuffer();
                     byte[] tx = ModbusCore.BuildWriteCoil(slave, addr, on);
                     sp.Write(tx, 0, tx.Length);
-                    AppendLog("TX " + ModbusCore.Hex(tx), C_BLUE);
+                    AppendLog("TX " + ModbusCore.Hex(tx), C_BRAND);
                     byte[] raw; string e2;
                     if (!ReceiveFrame(slave, out raw, out e2)) { err = e2; return false; }
                     AppendLog("RX " + ModbusCore.Hex(raw), C_GREEN);
