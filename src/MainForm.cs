@@ -413,10 +413,10 @@ namespace WelvoNex
             btnConfig.ForeColor = C_BRAND;
             btnConfig.Click += (s, e) => new ConfigForm(this).ShowDialog(this);
 
-            var btnAbout = AddButton(toolbar, "使用说明", 764, 5, 88, 26);
-            btnAbout.Font = new Font("Microsoft YaHei", 9, FontStyle.Bold);
-            btnAbout.ForeColor = C_BRAND;
-            btnAbout.Click += (s, e) => new HelpForm(Icon).ShowDialog(this);
+            var btnHelp = AddButton(toolbar, "使用说明", 764, 5, 88, 26);
+            btnHelp.Font = new Font("Microsoft YaHei", 9, FontStyle.Bold);
+            btnHelp.ForeColor = C_BRAND;
+            btnHelp.Click += (s, e) => new HelpForm(Icon).ShowDialog(this);
 
             right.Controls.Add(toolbar);
 
@@ -1434,11 +1434,10 @@ namespace WelvoNex
         static int FcFromText(string text, int def)
         {
             if (string.IsNullOrEmpty(text)) return def;
-            // This local sp hides the SerialPort field sp inside this static method.
-            int sp = text.IndexOf(' ');
-            if (sp <= 0) return def;
+            int space = text.IndexOf(' ');
+            if (space <= 0) return def;
             int v;
-            return int.TryParse(text.Substring(0, sp), out v) ? v : def;
+            return int.TryParse(text.Substring(0, space), out v) ? v : def;
         }
 
         /// <summary>
