@@ -916,13 +916,13 @@ namespace WelvoNex
         void DoReadBits(CommCmd cmd)
         {
             List<int> v01 = new List<int>();
-            ReadBitBlock(cmd.Slave, 1, v01, null, "01");
+            ReadBitBlock(cmd.Slave, FC_READ_COILS, v01, null, "01");
             if (v01.Count > 0)
             {
                 for (int i = 0; i < BIT_QTY; i++) relayOn[i] = i < v01.Count && v01[i] != 0;
                 RefreshRelayButtons();
             }
-            ReadBitBlock(cmd.Slave, 2, bits02, grid02, "02");
+            ReadBitBlock(cmd.Slave, FC_READ_DISCRETE, bits02, grid02, "02");
         }
 
         /// <summary>读 01 或 02 起始 4 位；解析结果写入 target、显示到 g。</summary>
@@ -1124,7 +1124,7 @@ namespace WelvoNex
 
                     bool exception = fc >= 0x80;
                     bool shortResp = fc == FC_WRITE_COIL || fc == FC_WRITE_REG || fc == FC_WRITE_MULTI_REGS || fc == FC_WRITE_MULTI_COILS;
-                    bool fixedResp = fc >= 1 && fc <= 4;
+                    bool fixedResp = fc >= FC_READ_COILS && fc <= FC_READ_INPUT;
 
                     // An unrecognised code after a matching address byte is dropped, and scanning
                     // resumes with the next byte.

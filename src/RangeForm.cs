@@ -192,7 +192,7 @@ namespace WelvoNex
                     RangeConfig.Units[i]);
             }
             gridAD.Rows.Clear();
-            for (int i = 6; i < 20; i++)
+            for (int i = 6; i < RangeConfig.COUNT; i++)
             {
                 gridAD.Rows.Add(RangeConfig.Names[i],
                     RangeConfig.Factor[i].ToString("0.########"),
@@ -232,7 +232,7 @@ namespace WelvoNex
                 RangeConfig.EngZero[i] = ez; RangeConfig.EngFull[i] = ef;
                 RangeConfig.Units[i] = Str(gridAI.Rows[i].Cells["unit"].Value);
             }
-            for (int i = 6; i < 20; i++)
+            for (int i = 6; i < RangeConfig.COUNT; i++)
             {
                 // Maps the channel number to its grid row: channel 6 is row 0. The message below
                 // numbers rows by i + 1, so channel 6 is reported as row 7.
