@@ -1211,7 +1211,7 @@ namespace WelvoNex
                     int addr = currentStart + i;
                     // The first register forms the upper 16 bits. Example: 0x0001 and 0x0002 give
                     // 65538.
-                    uint d = (uint)(((uint)currentValues[i] << 16) | (uint)currentValues[i + 1]);
+                    uint d = ((uint)currentValues[i] << 16) | (uint)currentValues[i + 1];
                     grid.Rows.Add(addr + "~" + (addr + 1), ChanName(addr), d.ToString(), currentValues[i].ToString("X4") + " " + currentValues[i + 1].ToString("X4"));
                 }
             }
@@ -1233,7 +1233,7 @@ namespace WelvoNex
             // 照度组合显示
             if (currentStart == 0 && currentValues.Count >= 12)
             {
-                long lux = (long)((long)currentValues[10] * 65536L + currentValues[11]);
+                long lux = currentValues[10] * 65536L + currentValues[11];
                 int row = grid.Rows.Add("10+11", "照度(LUX)", lux.ToString(), "");
                 grid.Rows[row].DefaultCellStyle.BackColor = Color.FromArgb(234, 242, 232);
                 grid.Rows[row].DefaultCellStyle.SelectionBackColor = Color.FromArgb(222, 238, 216);
@@ -1262,7 +1262,7 @@ namespace WelvoNex
             {
                 for (int i = 0; i + 1 < auxValues.Count; i += 2)
                 {
-                    uint d = (uint)(((uint)auxValues[i] << 16) | (uint)auxValues[i + 1]);
+                    uint d = ((uint)auxValues[i] << 16) | (uint)auxValues[i + 1];
                     gridAux.Rows.Add((auxStart + i) + "~" + (auxStart + i + 1), AuxName(auxStart + i), d.ToString());
                 }
             }
