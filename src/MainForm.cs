@@ -1308,8 +1308,7 @@ namespace WelvoNex
             int slave, fc, start, qty, interval;
             if (!TryReadParams(out slave, out fc, out start, out qty, out interval)) return;
             if (!CheckConnected()) return;
-            CommCmd cmd = new CommCmd { Type = 0, Slave = slave, Fc = fc, Start = start, Qty = qty };
-            Enqueue(cmd);
+            Enqueue(new CommCmd { Type = 0, Slave = slave, Fc = fc, Start = start, Qty = qty });
         }
 
         /// <summary>
@@ -1327,8 +1326,7 @@ namespace WelvoNex
             {
                 int slave, fc, start, qty, interval;
                 if (!TryReadParams(out slave, out fc, out start, out qty, out interval)) return;
-                CommCmd cmd = new CommCmd { Type = 2, Slave = slave, Fc = fc, Start = start, Qty = qty, Interval = interval };
-                Enqueue(cmd);
+                Enqueue(new CommCmd { Type = 2, Slave = slave, Fc = fc, Start = start, Qty = qty, Interval = interval });
             }
         }
 
@@ -1360,9 +1358,8 @@ namespace WelvoNex
             }
             else
             {
-                string[] parts = sval.Split(',');
                 var list = new List<int>();
-                foreach (var p in parts)
+                foreach (var p in sval.Split(','))
                 {
                     string t = p.Trim();
                     if (t.Length == 0) continue;
@@ -1386,8 +1383,7 @@ namespace WelvoNex
             // The connection is checked last, after all input messages have had a chance to
             // appear.
             if (!CheckConnected()) return;
-            CommCmd cmd = new CommCmd { Type = 1, Slave = slave, WFc = wFc, WAddr = wAddr, WValues = vals };
-            Enqueue(cmd);
+            Enqueue(new CommCmd { Type = 1, Slave = slave, WFc = wFc, WAddr = wAddr, WValues = vals });
         }
 
         bool CheckConnected()

@@ -243,8 +243,7 @@ namespace WelvoNex
         /// <summary>换算后格式化显示（去掉浮点尾巴）</summary>
         public static string Format(int idx, int raw)
         {
-            double v = Value(idx, raw);
-            return Fmt(v);
+            return Fmt(Value(idx, raw));
         }
 
         public static string Fmt(double v)
